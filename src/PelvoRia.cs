@@ -1,0 +1,595 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Collections;
+using System.Runtime.InteropServices;
+using MSHelpServices;
+
+namespace PelvoRia
+{
+    /// <summary>
+    /// Command-line entry point: registers or removes a help namespace, its plug-ins and its
+    /// filters with the Help 2 registry, depending on the switches given.
+    /// </summary>
+    class H2_Reg
+    {
+        [STAThread]
+        static void Main(string[] args)
+        {
+
+            // The registered namespace list is read once, before any changes; namespaces
+            // registered later in this same run are not seen by IsRegistered.
+            Reg_Namespaces RegNam = new Reg_Namespaces();
+
+            string exePath = Assembly.GetEntryAssembly().Location;
+            string AppPath = System.IO.Path.GetDirectoryName(exePath);
+
+            string RegisterArgs = null;
+            string RemoveArgs = null;
+            string[] ArrRemoveArgs = null;
+            char[] CharArray = { '/' };
+            string TmpRemove = null, TmpInst = null;
+            string[] ArrTmpInst = null;
+            string TmpPath = null;
+            bool Mode = true;
+
+            if (args.Length != 0)
+            {
+                foreach (string arg in args)
+                {
+                    // Switches are matched by prefix, so "/r" and "/u" accept any trailing text.
+                    // If both appear, the last one wins. With neither, the mode stays as register.
+                    if (arg.StartsWith("/r"))
+                    {
+                        Mode = true;
+                    }
+                    else if (arg.StartsWith("/u"))
+                    {
+                        Mode = false;
+                    }
+                    else if (arg.StartsWith("/n:"))
+                    {
+                        RegisterArgs = arg.Remove(0, 3);
+                    }
+                    else if (arg.StartsWith("/i:"))
+                    {
+                        TmpInst = arg.Remove(0, 3);
+
+                        // Several plug-in targets are separated by '/', for example "/i:A/B" gives
+                        // { "A", "B" }. Each item may also hold '|'-separated names, which
+                        // RegisterPlugin splits again.
+                        if (TmpInst.IndexOf("/") != -1)
+                        {
+                            ArrTmpInst = TmpInst.Split(CharArray);
+
+                        }
+                        else
+                        {
+                            ArrTmpInst = new string[1];
+                            ArrTmpInst[0] = TmpInst;
+                        }
+                    }
+                    else if (arg.StartsWith("/f:"))
+                    {
+                        RemoveArgs = arg.Remove(0, 3);
+
+                        if (RemoveArgs.IndexOf("/") != -1)
+                        {
+                            ArrRemoveArgs = RemoveArgs.Split(CharArray);
+                        }
+                        else
+                        {
+                            ArrRemoveArgs = new string[1];
+                            ArrRemoveArgs[0] = RemoveArgs;
+                        }
+                    }
+                    else if (arg.StartsWith("/p:"))
+                    {
+
+                        TmpPath = arg.Remove(0, 3);
+
+                        // A value starting with "\" or "..\" is appended to the folder of the
+                        // executable, for example "\Help" gives "<exe dir>\Help". Any other value
+                        // replaces that folder entirely.
+                        if (TmpPath.StartsWith("\\"))
+                        {
+                            AppPath += TmpPath;
+                        }
+                        else if (TmpPath.StartsWith("..\\"))
+                        {
+                            AppPath += TmpPath;
+                        }
+                        else
+                        {
+                            AppPath = TmpPath;
+                        }
+                    }
+                }
+
+                if (Mode)
+                {
+                    // The four branches differ only in which optional lists were given; /n: is
+                    // required in every branch, so without it nothing is registered and the
+                    // program exits silently.
+                    if ((RegisterArgs != null) & (TmpInst != null) & (RemoveArgs != null))
+                    {
+                        RegisterNamespace(RegisterArgs, AppPath);
+                        if (ArrTmpInst != null)
+                        {
+                            foreach (string instArg in ArrTmpInst)
+                            {
+                                RegisterPlugin(instArg, RegisterArgs, AppPath, RegNam);
+                            }
+                        }
+                        if (ArrRemoveArgs != null)
+                        {
+                            foreach (string RemoveArg in ArrRemoveArgs)
+                            {
+                                RegisterFilter(RemoveArg, RegisterArgs);
+                            }
+                        }
+                    }
+                    else if ((RegisterArgs != null) & (TmpInst != null) & (RemoveArgs == null))
+                    {
+                        RegisterNamespace(RegisterArgs, AppPath);
+                        if (ArrTmpInst != null)
+                        {
+                            foreach (string instArg in ArrTmpInst)
+                            {                             
+                                RegisterPlugin(instArg, RegisterArgs, AppPath, RegNam);
+                            }
+                        }
+                    }
+                    else if ((RegisterArgs != null) & (TmpInst == null) & (RemoveArgs != null))
+                    {
+                        RegisterNamespace(RegisterArgs, AppPath);
+
+                        if (ArrRemoveArgs != null)
+                        {
+                            foreach (string RemoveArg in ArrRemoveArgs)
+                            {
+                                RegisterFilter(RemoveArg, RegisterArgs);
+                            }
+                        }
+                    }
+                    else if ((RegisterArgs != null) & (TmpInst == null) & (RemoveArgs == null))
+                    {
+                        RegisterNamespace(RegisterArgs, AppPath);
+                    }
+                }
+                else if (!Mode)
+                {
+                    // Removal runs in the reverse order of registration: filters first, then
+                    // plug-ins, then the namespace itself, so nothing is left pointing at a
+                    // namespace that no longer exists.
+                    if ((RegisterArgs != null) & (TmpInst != null) & (RemoveArgs != null))
+                    {
+                        // Removal is done only when the namespace named by /n: is currently
+                        // registered; otherwise the call does nothing.
+                        if (RegNam.IsRegistered(RegisterArgs))
+                        {
+                            if (ArrRemoveArgs != null)
+                            {
+                                foreach (string RemoveArg in ArrRemoveArgs)
+                                {
+                                    RemoveFilter(RemoveArg, RegisterArgs);
+                                }
+                            }
+                            if (ArrTmpInst != null)
+                            {
+                                foreach (string instArg in ArrTmpInst)
+                                {                                    
+                                    RemovePlugin(instArg, RegisterArgs, AppPath, RegNam);
+                                }
+                            }
+                            RemoveNamespace(RegisterArgs, AppPath);
+                        }
+                    }
+                    else if ((RegisterArgs != null) & (TmpInst != null) & (RemoveArgs == null))
+                    {
+                        if (RegNam.IsRegistered(RegisterArgs))
+                        {
+                            if (ArrTmpInst != null)
+                            {
+                                foreach (string instArg in ArrTmpInst)
+                                {                       
+                                    RemovePlugin(instArg, RegisterArgs, AppPath, RegNam);
+                                }
+                            }
+                            RemoveNamespace(RegisterArgs, AppPath);
+                        }
+                    }
+                    else if ((RegisterArgs != null) & (TmpInst == null) & (RemoveArgs != null))
+                    {
+                        if (RegNam.IsRegistered(RegisterArgs))
+                        {
+                            if (ArrRemoveArgs != null)
+                            {
+                                foreach (string RemoveArg in ArrRemoveArgs)
+                                {
+                                    RemoveFilter(RemoveArg, RegisterArgs);
+                                }
+                            }
+                            RemoveNamespace(RegisterArgs, AppPath);
+                        }
+                    }
+                    else if ((RegisterArgs != null) & (TmpInst == null) & (RemoveArgs == null))
+                    {
+                        if (RegNam.IsRegistered(RegisterArgs))
+                        {
+                            RemoveNamespace(RegisterArgs, AppPath);
+                        }
+                    }
+                }
+            }
+        }
+             
+        /// <summary>
+        /// Registers namespace &lt;name&gt; with collection &lt;folder&gt;\&lt;name&gt;_COL.HxC and
+        /// help file &lt;name&gt;.HxS under LCID 1033. Does nothing if the .HxS file is missing or
+        /// the namespace already exists.
+        /// </summary>
+        static private void RegisterNamespace(string RegisterArgs, string AppPath)
+        {
+
+            string ProjectName = RegisterArgs;
+
+            string HelpStorageFilePath = AppPath + "\\" + ProjectName + ".HxS";
+
+            string CollPath = AppPath + "\\" + ProjectName + "_COL.HxC";
+
+            string LCID = "1033";
+            string FilianNamespace = ProjectName;
+            string OwnerNamespace = ProjectName;           
+
+            FileInfo fSys = new FileInfo(HelpStorageFilePath);
+
+            if (fSys.Exists)
+            {
+                //Create Registry object and register files
+                HxRegisterSession HxRRegS = new HxRegisterSessionClass();
+                HxRRegS.CreateTransaction("");
+
+                try
+                {
+                    IHxRegister HxReg = (IHxRegister)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxRegister);
+
+                    if (!HxReg.IsNamespace(OwnerNamespace))
+                    {
+
+                        HxReg.RegisterNamespace(OwnerNamespace, CollPath, ProjectName + " Component Help");
+
+                        // Owner and help-file-set name are both the project name.
+                        // Convert.ToInt32(null) yields 0 for each trailing numeric argument.
+                        HxReg.RegisterHelpFileSet(OwnerNamespace, FilianNamespace, Convert.ToInt32(LCID), HelpStorageFilePath, HelpStorageFilePath, "", "", Convert.ToInt32(null), Convert.ToInt32(null), Convert.ToInt32(null), Convert.ToInt32(null));
+
+                    }
+                }
+                catch
+                {
+                    //if detect problem with registration then operation is reverted and documents is not registered
+                    HxRRegS.RevertTransaction();
+                }
+
+                HxRRegS.CommitTransaction();
+                HxRRegS = null;
+            }
+        }
+
+        /// <summary>
+        /// Existence is checked on the .HxC collection file, not the .HxS file, so removal is
+        /// skipped when the collection file has been deleted first.
+        /// </summary>
+        static private void RemoveNamespace(string RegisterArgs, string AppPath)
+        {
+            string ProjectName = RegisterArgs;
+
+            string CollPath = AppPath + "\\" + ProjectName + "_COL.HxC";
+
+            // Prints the collection path being checked to the console.
+            Console.WriteLine("{0}", CollPath);
+
+            string OwnerNamespace = ProjectName;
+
+            FileInfo fSys = new FileInfo(CollPath);
+
+            if (fSys.Exists)
+            {
+                //Create Registry object and unregister files
+                HxRegisterSession HxRRegS = new HxRegisterSessionClass();
+                HxRRegS.CreateTransaction("");
+
+                try
+                {
+                    IHxRegister HxReg = (IHxRegister)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxRegister);
+
+                    if (HxReg.IsNamespace(OwnerNamespace))
+                    {
+                        HxReg.RemoveNamespace(OwnerNamespace);
+                    }
+                }
+                catch
+                {
+                    // Operation is reverted if detect any error while unregistering.
+                    HxRRegS.RevertTransaction();
+                }
+                HxRRegS.CommitTransaction();
+                HxRRegS = null;
+            }
+        }
+
+        /// <summary>
+        /// RegisterArgs holds one or more target namespaces separated by '|'. The project's .HxT
+        /// file is plugged into each target that is already registered; unknown targets are
+        /// skipped.
+        /// </summary>
+        static private void RegisterPlugin(string RegisterArgs, string ProjectName, string AppPath, Reg_Namespaces RegNam)
+        {
+
+            ArrayList AL = new ArrayList();
+            int TmpVar = RegisterArgs.IndexOf("|");
+            int number = 0;
+            // Splits on '|': "A|B|C" gives { "A", "B", "C" }. An empty string gives one empty
+            // entry, and "A||B" keeps an empty entry in the middle. The count in number is not
+            // used afterwards.
+            while (TmpVar != -1)
+            {
+                AL.Add(RegisterArgs.Substring(0, TmpVar));
+                RegisterArgs = RegisterArgs.Remove(0, TmpVar + 1);
+                TmpVar = RegisterArgs.IndexOf("|");
+
+                number++;
+            }
+
+            AL.Add(RegisterArgs);
+
+            string CollPath = AppPath + "\\" + ProjectName + "_COL.HxT";
+            string CollPathAtle = AppPath + "\\" + ProjectName + "_COL.HxA";
+
+            FileInfo fSys = new FileInfo(CollPath);
+            FileInfo fSysAtle = new FileInfo(CollPathAtle);
+            // The plug-in is registered only when the .HxT file exists. The .HxA attribute file is
+            // optional and is passed as null when absent.
+            if (fSys.Exists)
+            {
+                HxRegisterSession HxRRegS = new HxRegisterSessionClass();
+                HxRRegS.CreateTransaction("");
+
+                try
+                {
+                    IHxPlugIn HxReg = (IHxPlugIn)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxPlugIn);
+
+                    foreach (string RegisterArg in AL)
+                    {
+                        if (RegNam.IsRegistered(RegisterArg))
+                        {
+
+                            if (fSysAtle.Exists)
+                            {
+                                // "_DEFAULT" is used as the help file set name on the target side.
+                                HxReg.RegisterHelpPlugIn(RegisterArg, "_DEFAULT", ProjectName, CollPath,
+                                        CollPathAtle, 0);
+                            }
+                            else
+                            {
+                                HxReg.RegisterHelpPlugIn(RegisterArg, "_DEFAULT", ProjectName, CollPath,
+                                    null, 0);
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                    HxRRegS.RevertTransaction();
+                }
+                HxRRegS.CommitTransaction();
+                HxRRegS = null;
+            }
+        }
+
+        /// <summary>
+        /// Mirrors RegisterPlugin and must build the same paths and arguments, so that the registry
+        /// entries created there are matched here.
+        /// </summary>
+        static private void RemovePlugin(string RegisterArgs, string ProjectName, string AppPath, Reg_Namespaces RegNam)
+        {
+
+            ArrayList AL = new ArrayList();
+            int TmpVar = RegisterArgs.IndexOf("|");
+            int number = 0;
+            while (TmpVar != -1)
+            {
+                AL.Add(RegisterArgs.Substring(0, TmpVar));
+                RegisterArgs = RegisterArgs.Remove(0, TmpVar + 1);
+                TmpVar = RegisterArgs.IndexOf("|");
+
+                number++;
+            }
+
+            AL.Add(RegisterArgs);
+
+            string CollPath = AppPath + "\\" + ProjectName + "_COL.HxT";
+            string CollPathAtle = AppPath + "\\" + ProjectName + "_COL.HxA";
+
+            FileInfo fSys = new FileInfo(CollPath);
+            FileInfo fSysAtle = new FileInfo(CollPathAtle);
+
+            if (fSys.Exists)
+            {
+                HxRegisterSession HxRRegS = new HxRegisterSessionClass();
+                HxRRegS.CreateTransaction("");
+
+                try
+                {
+                    IHxPlugIn HxReg = (IHxPlugIn)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxPlugIn);
+
+                    foreach (string RegisterArg in AL)
+                    {
+                        if (RegNam.IsRegistered(RegisterArg))
+                        {
+                            if (fSysAtle.Exists)
+                            {
+                                HxReg.RemoveHelpPlugIn(RegisterArg, "_DEFAULT", ProjectName, CollPath,
+                                    CollPathAtle);
+                            }
+                            else
+                            {
+                                HxReg.RemoveHelpPlugIn(RegisterArg, "_DEFAULT", ProjectName, CollPath,
+                                    null);
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                    HxRRegS.RevertTransaction();
+                }
+                HxRRegS.CommitTransaction();
+                HxRRegS = null;
+            }
+        }
+
+        /// <summary>
+        /// Each '|'-separated item becomes a filter with the same name as its query, registered
+        /// under the project namespace. The filter text has the form "X"="Show", built with
+        /// (char)34 double quotes.
+        /// </summary>
+        static private void RegisterFilter(string RegisterArgs, string ProjectName)
+        {
+            ArrayList AL = new ArrayList();
+            int TmpVar = RegisterArgs.IndexOf("|");
+            int number = 0;
+            while (TmpVar != -1)
+            {
+                AL.Add(RegisterArgs.Substring(0, TmpVar));
+                RegisterArgs = RegisterArgs.Remove(0, TmpVar + 1);
+                TmpVar = RegisterArgs.IndexOf("|");
+
+                number++;
+            }
+
+            AL.Add(RegisterArgs);
+
+            string Query = "";
+            string Attribute = "";
+            string Value = "";
+            string Out = "";
+
+            //Create Registry object and register files
+            HxRegisterSession HxRRegS = new HxRegisterSessionClass();
+            // Unlike the namespace and plug-in methods, the filter methods open a transaction
+            // without checking that any file exists.
+            HxRRegS.CreateTransaction("");
+
+            try
+            {
+                foreach (string tmplist in AL)
+                {
+                    Query = tmplist;
+                    Attribute = tmplist;
+                    Value = "Show";
+                    Out = (char)34 + Attribute + (char)34 + "=" + (char)34 + Value + (char)34;
+
+                    // The filter object is fetched again on every iteration and bound to the
+                    // namespace each time before use.
+                    IHxFilters HxREg = (IHxFilters)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxFilters);
+                    HxREg.SetNamespace(ProjectName);
+
+                    HxREg.RegisterFilter(Query, Out);
+                }
+            }
+            catch
+            {
+                HxRRegS.RevertTransaction();
+            }
+            HxRRegS.CommitTransaction();
+            HxRRegS = null;
+        }
+
+        /// <summary>
+        /// Removes filters by query name; the names must match those given when the filters were
+        /// registered.
+        /// </summary>
+        static private void RemoveFilter(string RegisterArgs, string ProjectName)
+        {
+            ArrayList AL = new ArrayList();
+            int TmpVar = RegisterArgs.IndexOf("|");
+            int number = 0;
+            while (TmpVar != -1)
+            {
+                AL.Add(RegisterArgs.Substring(0, TmpVar));
+                RegisterArgs = RegisterArgs.Remove(0, TmpVar + 1);
+                TmpVar = RegisterArgs.IndexOf("|");
+
+                number++;
+            }
+
+            AL.Add(RegisterArgs);
+
+            string Query = "";
+
+            //Create Registry object and unregister files
+            HxRegisterSession HxRRegS = new HxRegisterSessionClass();
+            HxRRegS.CreateTransaction("");
+
+            try
+            {
+                foreach (string tmplist in AL)
+                {
+                    Query = tmplist;
+                    IHxFilters HxREg = (IHxFilters)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxFilters);
+                    HxREg.SetNamespace(ProjectName);
+                    HxREg.RemoveFilter(Query);
+                }
+            }
+            catch
+            {
+                HxRRegS.RevertTransaction();
+            }
+            HxRRegS.CommitTransaction();
+            HxRRegS = null;
+        }
+    }
+    /// <summary>
+    /// Holds a snapshot of the namespace names in the Help 2 registry, taken when the object is
+    /// constructed.
+    /// </summary>
+    public class Reg_Namespaces
+    {
+        public ArrayList HxRegNameSpaceName = new ArrayList();
+        public Reg_Namespaces()
+        {
+            GoThroughNameSpace();
+        }
+
+        /// <summary>
+        /// The lookup is an ArrayList.Contains comparison on exact, case-sensitive strings.
+        /// </summary>
+        public bool IsRegistered(string NameSpace)
+        {
+            if (HxRegNameSpaceName.Contains(NameSpace))
+            {
+                return true;
+            }
+            else return false;
+        }
+
+        public void GoThroughNameSpace()
+        {
+            HxRegistryWalker HxRWalk = new HxRegistryWalkerClass();
+            IHxRegNamespaceList HxRegNamespaceList = HxRWalk.get_RegisteredNamespaceList(null);
+
+            // The list is cleared first, so calling this again refreshes the snapshot instead of
+            // adding duplicate names.
+            HxRegNameSpaceName.Clear();
+
+            foreach (IHxRegNamespace HxRegNamespace in HxRegNamespaceList)
+            {
+                HxRegNameSpaceName.Add(HxRegNamespace.GetProperty(HxRegNamespacePropId.HxRegNamespaceName));
+            }
+
+            HxRWalk = null;
+            HxRegNamespaceList = null;
+        }
+    }
+}
