@@ -89,7 +89,8 @@ namespace PelvoRia
                         TmpPath = arg.Remove(0, 3);
 
                         // A value starting with "\" or "..\" is appended to the folder of the
-                        // executable, for example "\Help" gives "<exe dir>\Help". Any other value
+                        // executable, for example "\Help" gives "<exe dir>\Help" and "..\Help" gives
+                        // "<exe dir>\..\Help". Any other value
                         // replaces that folder entirely.
                         if (TmpPath.StartsWith("\\"))
                         {
@@ -97,7 +98,7 @@ namespace PelvoRia
                         }
                         else if (TmpPath.StartsWith("..\\"))
                         {
-                            AppPath += TmpPath;
+                            AppPath += "\\" + TmpPath;
                         }
                         else
                         {
