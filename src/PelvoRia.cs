@@ -266,10 +266,13 @@ namespace PelvoRia
 
                     }
                 }
-                catch
+                catch (Exception Ex)
                 {
                     //if detect problem with registration then operation is reverted and documents is not registered
                     HxRRegS.RevertTransaction();
+                    Console.Error.WriteLine("{0}", Ex.Message);
+                    Environment.ExitCode = 1;
+                    return;
                 }
 
                 HxRRegS.CommitTransaction();
@@ -309,10 +312,13 @@ namespace PelvoRia
                         HxReg.RemoveNamespace(OwnerNamespace);
                     }
                 }
-                catch
+                catch (Exception Ex)
                 {
                     // Operation is reverted if detect any error while unregistering.
                     HxRRegS.RevertTransaction();
+                    Console.Error.WriteLine("{0}", Ex.Message);
+                    Environment.ExitCode = 1;
+                    return;
                 }
                 HxRRegS.CommitTransaction();
                 HxRRegS = null;
@@ -379,9 +385,12 @@ namespace PelvoRia
                         }
                     }
                 }
-                catch
+                catch (Exception Ex)
                 {
                     HxRRegS.RevertTransaction();
+                    Console.Error.WriteLine("{0}", Ex.Message);
+                    Environment.ExitCode = 1;
+                    return;
                 }
                 HxRRegS.CommitTransaction();
                 HxRRegS = null;
@@ -441,9 +450,12 @@ namespace PelvoRia
                         }
                     }
                 }
-                catch
+                catch (Exception Ex)
                 {
                     HxRRegS.RevertTransaction();
+                    Console.Error.WriteLine("{0}", Ex.Message);
+                    Environment.ExitCode = 1;
+                    return;
                 }
                 HxRRegS.CommitTransaction();
                 HxRRegS = null;
@@ -499,9 +511,12 @@ namespace PelvoRia
                     HxREg.RegisterFilter(Query, Out);
                 }
             }
-            catch
+            catch (Exception Ex)
             {
                 HxRRegS.RevertTransaction();
+                Console.Error.WriteLine("{0}", Ex.Message);
+                Environment.ExitCode = 1;
+                return;
             }
             HxRRegS.CommitTransaction();
             HxRRegS = null;
@@ -543,9 +558,12 @@ namespace PelvoRia
                     HxREg.RemoveFilter(Query);
                 }
             }
-            catch
+            catch (Exception Ex)
             {
                 HxRRegS.RevertTransaction();
+                Console.Error.WriteLine("{0}", Ex.Message);
+                Environment.ExitCode = 1;
+                return;
             }
             HxRRegS.CommitTransaction();
             HxRRegS = null;

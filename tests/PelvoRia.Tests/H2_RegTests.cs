@@ -29,9 +29,16 @@ public sealed class H2_RegTests : IDisposable
 
     public void Dispose() => Directory.Delete(Root, true);
 
-    string Run(params string[] Args)
+    string Run(params string[] Args) => Execute(0, Args).Output;
+
+    /// <summary>
+    /// Runs the program where a registry call fails, and returns the message it printed for it.
+    /// </summary>
+    string Fail(params string[] Args) => Execute(1, Args).Error.Trim();
+
+    (string Output, string Error) Execute(int ExitCode, string[] Args)
     {
-        ProcessStartInfo Start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
+        ProcessStartInfo Start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
         Start.ArgumentList.Add(Path.Combine(Bin, "PelvoRia.exe"));
         foreach (string Arg in Args)
         {
@@ -40,10 +47,11 @@ public sealed class H2_RegTests : IDisposable
         Start.Environment["MONO_IOMAP"] = "all";
         Start.Environment["HX_REGISTRY"] = RegistryPath;
         using Process Program = Process.Start(Start)!;
+        Task<string> Error = Program.StandardError.ReadToEndAsync();
         string Output = Program.StandardOutput.ReadToEnd();
         Program.WaitForExit();
-        Assert.Equal(0, Program.ExitCode);
-        return Output;
+        Assert.Equal(ExitCode, Program.ExitCode);
+        return (Output, Error.Result);
     }
 
     /// <summary>
@@ -89,6 +97,9 @@ public sealed class H2_RegTests : IDisposable
     [Fact]
     public void RegisterFilter_RegistersEachNameSplitOnBarAndSlash()
     {
+        // Without X.HxS the namespace is not registered, so its filters fail.
+        Assert.Equal("Namespace is not registered: X", Fail("/r", "/n:X", "/p:" + Help, "/f:A"));
+        Assert.Empty(Registry());
         MakeFiles(Help, "X");
         Run("/r", "/n:X", "/p:" + Help, "/f:A|B/C");
         Assert.Equal(new[] { "Filter\tX\tA\t\"A\"=\"Show\"", "Filter\tX\tB\t\"B\"=\"Show\"", "Filter\tX\tC\t\"C\"=\"Show\"" },
@@ -100,6 +111,7 @@ public sealed class H2_RegTests : IDisposable
     {
         MakeFiles(Help, "X");
         Run("/r", "/n:X", "/p:" + Help, "/f:A|B");
+        Assert.Equal("Filter is not registered: X C", Fail("/u", "/n:X", "/f:C"));
         Run("/u", "/n:X", "/f:A");
         Assert.Equal(new[] { Namespace("X", Help), "Filter\tX\tB\t\"B\"=\"Show\"" },
             Registry().Where(Line => !Line.StartsWith("HelpFileSet")));
@@ -170,13 +182,13 @@ public sealed class H2_RegTests : IDisposable
     }
 
     [Fact]
-    public void RemovePlugin_RevertsWhenTheHxAIsGoneAndThePlugInStays()
+    public void RemovePlugin_RevertsAndReportsWhenTheHxAIsGoneAndThePlugInStays()
     {
         Seed("Namespace\tP\tP.HxC\tP");
         MakeFiles(Help, "X", WithHxA: true);
         Run("/r", "/n:X", "/p:" + Help, "/i:P");
         File.Delete(Path.Combine(Help, "X_COL.HxA"));
-        Run("/u", "/n:X", "/p:" + Help, "/i:P");
+        Assert.StartsWith("Plug-in is not registered: P", Fail("/u", "/n:X", "/p:" + Help, "/i:P"));
         Assert.Contains(PlugIn("P", Help, "X", Help + "\\X_COL.HxA"), Registry());
     }
 }
