@@ -24,12 +24,12 @@ namespace PelvoRia
             string exePath = Assembly.GetEntryAssembly().Location;
             string AppPath = System.IO.Path.GetDirectoryName(exePath);
 
-            string RegisterArgs = null;
-            string RemoveArgs = null;
-            string[] ArrRemoveArgs = null;
-            char[] CharArray = { '/' };
-            string TmpRemove = null, TmpInst = null;
-            string[] ArrTmpInst = null;
+            string ProjectName = null;
+            string FilterArgs = null;
+            string[] ArrFilterArgs = null;
+            char[] Separators = { '/' };
+            string TargetArgs = null;
+            string[] ArrTargetArgs = null;
             string TmpPath = null;
             bool Mode = true;
 
@@ -49,38 +49,38 @@ namespace PelvoRia
                     }
                     else if (arg.StartsWith("/n:"))
                     {
-                        RegisterArgs = arg.Remove(0, 3);
+                        ProjectName = arg.Remove(0, 3);
                     }
                     else if (arg.StartsWith("/i:"))
                     {
-                        TmpInst = arg.Remove(0, 3);
+                        TargetArgs = arg.Remove(0, 3);
 
                         // Several plug-in targets are separated by '/', for example "/i:A/B" gives
                         // { "A", "B" }. Each item may also hold '|'-separated names, which
                         // RegisterPlugin splits again.
-                        if (TmpInst.IndexOf("/") != -1)
+                        if (TargetArgs.IndexOf("/") != -1)
                         {
-                            ArrTmpInst = TmpInst.Split(CharArray);
+                            ArrTargetArgs = TargetArgs.Split(Separators);
 
                         }
                         else
                         {
-                            ArrTmpInst = new string[1];
-                            ArrTmpInst[0] = TmpInst;
+                            ArrTargetArgs = new string[1];
+                            ArrTargetArgs[0] = TargetArgs;
                         }
                     }
                     else if (arg.StartsWith("/f:"))
                     {
-                        RemoveArgs = arg.Remove(0, 3);
+                        FilterArgs = arg.Remove(0, 3);
 
-                        if (RemoveArgs.IndexOf("/") != -1)
+                        if (FilterArgs.IndexOf("/") != -1)
                         {
-                            ArrRemoveArgs = RemoveArgs.Split(CharArray);
+                            ArrFilterArgs = FilterArgs.Split(Separators);
                         }
                         else
                         {
-                            ArrRemoveArgs = new string[1];
-                            ArrRemoveArgs[0] = RemoveArgs;
+                            ArrFilterArgs = new string[1];
+                            ArrFilterArgs[0] = FilterArgs;
                         }
                     }
                     else if (arg.StartsWith("/p:"))
@@ -112,50 +112,50 @@ namespace PelvoRia
                     // The four branches differ only in which optional lists were given; /n: is
                     // required in every branch, so without it nothing is registered and the
                     // program exits silently.
-                    if ((RegisterArgs != null) & (TmpInst != null) & (RemoveArgs != null))
+                    if ((ProjectName != null) & (TargetArgs != null) & (FilterArgs != null))
                     {
-                        RegisterNamespace(RegisterArgs, AppPath);
-                        if (ArrTmpInst != null)
+                        RegisterNamespace(ProjectName, AppPath);
+                        if (ArrTargetArgs != null)
                         {
-                            foreach (string instArg in ArrTmpInst)
+                            foreach (string TargetArg in ArrTargetArgs)
                             {
-                                RegisterPlugin(instArg, RegisterArgs, AppPath, RegNam);
+                                RegisterPlugin(TargetArg, ProjectName, AppPath, RegNam);
                             }
                         }
-                        if (ArrRemoveArgs != null)
+                        if (ArrFilterArgs != null)
                         {
-                            foreach (string RemoveArg in ArrRemoveArgs)
+                            foreach (string FilterArg in ArrFilterArgs)
                             {
-                                RegisterFilter(RemoveArg, RegisterArgs);
+                                RegisterFilter(FilterArg, ProjectName);
                             }
                         }
                     }
-                    else if ((RegisterArgs != null) & (TmpInst != null) & (RemoveArgs == null))
+                    else if ((ProjectName != null) & (TargetArgs != null) & (FilterArgs == null))
                     {
-                        RegisterNamespace(RegisterArgs, AppPath);
-                        if (ArrTmpInst != null)
+                        RegisterNamespace(ProjectName, AppPath);
+                        if (ArrTargetArgs != null)
                         {
-                            foreach (string instArg in ArrTmpInst)
+                            foreach (string TargetArg in ArrTargetArgs)
                             {                             
-                                RegisterPlugin(instArg, RegisterArgs, AppPath, RegNam);
+                                RegisterPlugin(TargetArg, ProjectName, AppPath, RegNam);
                             }
                         }
                     }
-                    else if ((RegisterArgs != null) & (TmpInst == null) & (RemoveArgs != null))
+                    else if ((ProjectName != null) & (TargetArgs == null) & (FilterArgs != null))
                     {
-                        RegisterNamespace(RegisterArgs, AppPath);
+                        RegisterNamespace(ProjectName, AppPath);
 
-                        if (ArrRemoveArgs != null)
+                        if (ArrFilterArgs != null)
                         {
-                            foreach (string RemoveArg in ArrRemoveArgs)
+                            foreach (string FilterArg in ArrFilterArgs)
                             {
-                                RegisterFilter(RemoveArg, RegisterArgs);
+                                RegisterFilter(FilterArg, ProjectName);
                             }
                         }
                     }
-                    else if ((RegisterArgs != null) & (TmpInst == null) & (RemoveArgs == null))
+                    else if ((ProjectName != null) & (TargetArgs == null) & (FilterArgs == null))
                     {
-                        RegisterNamespace(RegisterArgs, AppPath);
+                        RegisterNamespace(ProjectName, AppPath);
                     }
                 }
                 else if (!Mode)
@@ -163,62 +163,62 @@ namespace PelvoRia
                     // Removal runs in the reverse order of registration: filters first, then
                     // plug-ins, then the namespace itself, so nothing is left pointing at a
                     // namespace that no longer exists.
-                    if ((RegisterArgs != null) & (TmpInst != null) & (RemoveArgs != null))
+                    if ((ProjectName != null) & (TargetArgs != null) & (FilterArgs != null))
                     {
                         // Removal is done only when the namespace named by /n: is currently
                         // registered; otherwise the call does nothing.
-                        if (RegNam.IsRegistered(RegisterArgs))
+                        if (RegNam.IsRegistered(ProjectName))
                         {
-                            if (ArrRemoveArgs != null)
+                            if (ArrFilterArgs != null)
                             {
-                                foreach (string RemoveArg in ArrRemoveArgs)
+                                foreach (string FilterArg in ArrFilterArgs)
                                 {
-                                    RemoveFilter(RemoveArg, RegisterArgs);
+                                    RemoveFilter(FilterArg, ProjectName);
                                 }
                             }
-                            if (ArrTmpInst != null)
+                            if (ArrTargetArgs != null)
                             {
-                                foreach (string instArg in ArrTmpInst)
+                                foreach (string TargetArg in ArrTargetArgs)
                                 {                                    
-                                    RemovePlugin(instArg, RegisterArgs, AppPath, RegNam);
+                                    RemovePlugin(TargetArg, ProjectName, AppPath, RegNam);
                                 }
                             }
-                            RemoveNamespace(RegisterArgs, AppPath);
+                            RemoveNamespace(ProjectName, AppPath);
                         }
                     }
-                    else if ((RegisterArgs != null) & (TmpInst != null) & (RemoveArgs == null))
+                    else if ((ProjectName != null) & (TargetArgs != null) & (FilterArgs == null))
                     {
-                        if (RegNam.IsRegistered(RegisterArgs))
+                        if (RegNam.IsRegistered(ProjectName))
                         {
-                            if (ArrTmpInst != null)
+                            if (ArrTargetArgs != null)
                             {
-                                foreach (string instArg in ArrTmpInst)
+                                foreach (string TargetArg in ArrTargetArgs)
                                 {                       
-                                    RemovePlugin(instArg, RegisterArgs, AppPath, RegNam);
+                                    RemovePlugin(TargetArg, ProjectName, AppPath, RegNam);
                                 }
                             }
-                            RemoveNamespace(RegisterArgs, AppPath);
+                            RemoveNamespace(ProjectName, AppPath);
                         }
                     }
-                    else if ((RegisterArgs != null) & (TmpInst == null) & (RemoveArgs != null))
+                    else if ((ProjectName != null) & (TargetArgs == null) & (FilterArgs != null))
                     {
-                        if (RegNam.IsRegistered(RegisterArgs))
+                        if (RegNam.IsRegistered(ProjectName))
                         {
-                            if (ArrRemoveArgs != null)
+                            if (ArrFilterArgs != null)
                             {
-                                foreach (string RemoveArg in ArrRemoveArgs)
+                                foreach (string FilterArg in ArrFilterArgs)
                                 {
-                                    RemoveFilter(RemoveArg, RegisterArgs);
+                                    RemoveFilter(FilterArg, ProjectName);
                                 }
                             }
-                            RemoveNamespace(RegisterArgs, AppPath);
+                            RemoveNamespace(ProjectName, AppPath);
                         }
                     }
-                    else if ((RegisterArgs != null) & (TmpInst == null) & (RemoveArgs == null))
+                    else if ((ProjectName != null) & (TargetArgs == null) & (FilterArgs == null))
                     {
-                        if (RegNam.IsRegistered(RegisterArgs))
+                        if (RegNam.IsRegistered(ProjectName))
                         {
-                            RemoveNamespace(RegisterArgs, AppPath);
+                            RemoveNamespace(ProjectName, AppPath);
                         }
                     }
                 }
