@@ -22,7 +22,7 @@ namespace PelvoRia
             Reg_Namespaces RegNam = new Reg_Namespaces();
 
             string exePath = Assembly.GetEntryAssembly().Location;
-            string AppPath = System.IO.Path.GetDirectoryName(exePath);
+            string AppPath = Path.GetDirectoryName(exePath);
 
             string ProjectName = null;
             string FilterArgs = null;
@@ -158,7 +158,7 @@ namespace PelvoRia
                         RegisterNamespace(ProjectName, AppPath);
                     }
                 }
-                else if (!Mode)
+                else
                 {
                     // Removal runs in the reverse order of registration: filters first, then
                     // plug-ins, then the namespace itself, so nothing is left pointing at a
