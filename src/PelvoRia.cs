@@ -230,17 +230,15 @@ namespace PelvoRia
         /// help file &lt;name&gt;.HxS under LCID 1033. Does nothing if the .HxS file is missing or
         /// the namespace already exists.
         /// </summary>
-        static private void RegisterNamespace(string RegisterArgs, string AppPath)
+        static private void RegisterNamespace(string ProjectName, string AppPath)
         {
-
-            string ProjectName = RegisterArgs;
 
             string HelpStorageFilePath = AppPath + "\\" + ProjectName + ".HxS";
 
             string CollPath = AppPath + "\\" + ProjectName + "_COL.HxC";
 
-            string LCID = "1033";
-            string FilianNamespace = ProjectName;
+            int LCID = 1033;
+            string FileSetName = ProjectName;
             string OwnerNamespace = ProjectName;           
 
             FileInfo fSys = new FileInfo(HelpStorageFilePath);
@@ -261,8 +259,7 @@ namespace PelvoRia
                         HxReg.RegisterNamespace(OwnerNamespace, CollPath, ProjectName + " Component Help");
 
                         // Owner and help-file-set name are both the project name.
-                        // Convert.ToInt32(null) yields 0 for each trailing numeric argument.
-                        HxReg.RegisterHelpFileSet(OwnerNamespace, FilianNamespace, Convert.ToInt32(LCID), HelpStorageFilePath, HelpStorageFilePath, "", "", Convert.ToInt32(null), Convert.ToInt32(null), Convert.ToInt32(null), Convert.ToInt32(null));
+                        HxReg.RegisterHelpFileSet(OwnerNamespace, FileSetName, LCID, HelpStorageFilePath, HelpStorageFilePath, "", "", 0, 0, 0, 0);
 
                     }
                 }
@@ -284,10 +281,8 @@ namespace PelvoRia
         /// Existence is checked on the .HxC collection file, not the .HxS file, so removal is
         /// skipped when the collection file has been deleted first.
         /// </summary>
-        static private void RemoveNamespace(string RegisterArgs, string AppPath)
+        static private void RemoveNamespace(string ProjectName, string AppPath)
         {
-            string ProjectName = RegisterArgs;
-
             string CollPath = AppPath + "\\" + ProjectName + "_COL.HxC";
 
             // Prints the collection path being checked to the console.
