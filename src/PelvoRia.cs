@@ -329,18 +329,14 @@ namespace PelvoRia
         {
 
             ArrayList AL = new ArrayList();
-            int TmpVar = RegisterArgs.IndexOf("|");
-            int number = 0;
+            int SeparatorIndex = RegisterArgs.IndexOf("|");
             // Splits on '|': "A|B|C" gives { "A", "B", "C" }. An empty string gives one empty
-            // entry, and "A||B" keeps an empty entry in the middle. The count in number is not
-            // used afterwards.
-            while (TmpVar != -1)
+            // entry, and "A||B" keeps an empty entry in the middle.
+            while (SeparatorIndex != -1)
             {
-                AL.Add(RegisterArgs.Substring(0, TmpVar));
-                RegisterArgs = RegisterArgs.Remove(0, TmpVar + 1);
-                TmpVar = RegisterArgs.IndexOf("|");
-
-                number++;
+                AL.Add(RegisterArgs.Substring(0, SeparatorIndex));
+                RegisterArgs = RegisterArgs.Remove(0, SeparatorIndex + 1);
+                SeparatorIndex = RegisterArgs.IndexOf("|");
             }
 
             AL.Add(RegisterArgs);
@@ -400,15 +396,12 @@ namespace PelvoRia
         {
 
             ArrayList AL = new ArrayList();
-            int TmpVar = RegisterArgs.IndexOf("|");
-            int number = 0;
-            while (TmpVar != -1)
+            int SeparatorIndex = RegisterArgs.IndexOf("|");
+            while (SeparatorIndex != -1)
             {
-                AL.Add(RegisterArgs.Substring(0, TmpVar));
-                RegisterArgs = RegisterArgs.Remove(0, TmpVar + 1);
-                TmpVar = RegisterArgs.IndexOf("|");
-
-                number++;
+                AL.Add(RegisterArgs.Substring(0, SeparatorIndex));
+                RegisterArgs = RegisterArgs.Remove(0, SeparatorIndex + 1);
+                SeparatorIndex = RegisterArgs.IndexOf("|");
             }
 
             AL.Add(RegisterArgs);
@@ -465,15 +458,12 @@ namespace PelvoRia
         static private void RegisterFilter(string RegisterArgs, string ProjectName)
         {
             ArrayList AL = new ArrayList();
-            int TmpVar = RegisterArgs.IndexOf("|");
-            int number = 0;
-            while (TmpVar != -1)
+            int SeparatorIndex = RegisterArgs.IndexOf("|");
+            while (SeparatorIndex != -1)
             {
-                AL.Add(RegisterArgs.Substring(0, TmpVar));
-                RegisterArgs = RegisterArgs.Remove(0, TmpVar + 1);
-                TmpVar = RegisterArgs.IndexOf("|");
-
-                number++;
+                AL.Add(RegisterArgs.Substring(0, SeparatorIndex));
+                RegisterArgs = RegisterArgs.Remove(0, SeparatorIndex + 1);
+                SeparatorIndex = RegisterArgs.IndexOf("|");
             }
 
             AL.Add(RegisterArgs);
@@ -524,15 +514,12 @@ namespace PelvoRia
         static private void RemoveFilter(string RegisterArgs, string ProjectName)
         {
             ArrayList AL = new ArrayList();
-            int TmpVar = RegisterArgs.IndexOf("|");
-            int number = 0;
-            while (TmpVar != -1)
+            int SeparatorIndex = RegisterArgs.IndexOf("|");
+            while (SeparatorIndex != -1)
             {
-                AL.Add(RegisterArgs.Substring(0, TmpVar));
-                RegisterArgs = RegisterArgs.Remove(0, TmpVar + 1);
-                TmpVar = RegisterArgs.IndexOf("|");
-
-                number++;
+                AL.Add(RegisterArgs.Substring(0, SeparatorIndex));
+                RegisterArgs = RegisterArgs.Remove(0, SeparatorIndex + 1);
+                SeparatorIndex = RegisterArgs.IndexOf("|");
             }
 
             AL.Add(RegisterArgs);
