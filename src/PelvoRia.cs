@@ -321,31 +321,31 @@ namespace PelvoRia
         }
 
         /// <summary>
-        /// RegisterArgs holds one or more target namespaces separated by '|'. The project's .HxT
+        /// TargetArg holds one or more target namespaces separated by '|'. The project's .HxT
         /// file is plugged into each target that is already registered; unknown targets are
         /// skipped.
         /// </summary>
-        static private void RegisterPlugin(string RegisterArgs, string ProjectName, string AppPath, Reg_Namespaces RegNam)
+        static private void RegisterPlugin(string TargetArg, string ProjectName, string AppPath, Reg_Namespaces RegNam)
         {
 
-            ArrayList AL = new ArrayList();
-            int SeparatorIndex = RegisterArgs.IndexOf("|");
+            ArrayList Targets = new ArrayList();
+            int SeparatorIndex = TargetArg.IndexOf("|");
             // Splits on '|': "A|B|C" gives { "A", "B", "C" }. An empty string gives one empty
             // entry, and "A||B" keeps an empty entry in the middle.
             while (SeparatorIndex != -1)
             {
-                AL.Add(RegisterArgs.Substring(0, SeparatorIndex));
-                RegisterArgs = RegisterArgs.Remove(0, SeparatorIndex + 1);
-                SeparatorIndex = RegisterArgs.IndexOf("|");
+                Targets.Add(TargetArg.Substring(0, SeparatorIndex));
+                TargetArg = TargetArg.Remove(0, SeparatorIndex + 1);
+                SeparatorIndex = TargetArg.IndexOf("|");
             }
 
-            AL.Add(RegisterArgs);
+            Targets.Add(TargetArg);
 
             string CollPath = AppPath + "\\" + ProjectName + "_COL.HxT";
-            string CollPathAtle = AppPath + "\\" + ProjectName + "_COL.HxA";
+            string CollPathAttr = AppPath + "\\" + ProjectName + "_COL.HxA";
 
             FileInfo fSys = new FileInfo(CollPath);
-            FileInfo fSysAtle = new FileInfo(CollPathAtle);
+            FileInfo fSysAttr = new FileInfo(CollPathAttr);
             // The plug-in is registered only when the .HxT file exists. The .HxA attribute file is
             // optional and is passed as null when absent.
             if (fSys.Exists)
@@ -357,20 +357,20 @@ namespace PelvoRia
                 {
                     IHxPlugIn HxReg = (IHxPlugIn)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxPlugIn);
 
-                    foreach (string RegisterArg in AL)
+                    foreach (string Target in Targets)
                     {
-                        if (RegNam.IsRegistered(RegisterArg))
+                        if (RegNam.IsRegistered(Target))
                         {
 
-                            if (fSysAtle.Exists)
+                            if (fSysAttr.Exists)
                             {
                                 // "_DEFAULT" is used as the help file set name on the target side.
-                                HxReg.RegisterHelpPlugIn(RegisterArg, "_DEFAULT", ProjectName, CollPath,
-                                        CollPathAtle, 0);
+                                HxReg.RegisterHelpPlugIn(Target, "_DEFAULT", ProjectName, CollPath,
+                                        CollPathAttr, 0);
                             }
                             else
                             {
-                                HxReg.RegisterHelpPlugIn(RegisterArg, "_DEFAULT", ProjectName, CollPath,
+                                HxReg.RegisterHelpPlugIn(Target, "_DEFAULT", ProjectName, CollPath,
                                     null, 0);
                             }
                         }
@@ -392,25 +392,25 @@ namespace PelvoRia
         /// Mirrors RegisterPlugin and must build the same paths and arguments, so that the registry
         /// entries created there are matched here.
         /// </summary>
-        static private void RemovePlugin(string RegisterArgs, string ProjectName, string AppPath, Reg_Namespaces RegNam)
+        static private void RemovePlugin(string TargetArg, string ProjectName, string AppPath, Reg_Namespaces RegNam)
         {
 
-            ArrayList AL = new ArrayList();
-            int SeparatorIndex = RegisterArgs.IndexOf("|");
+            ArrayList Targets = new ArrayList();
+            int SeparatorIndex = TargetArg.IndexOf("|");
             while (SeparatorIndex != -1)
             {
-                AL.Add(RegisterArgs.Substring(0, SeparatorIndex));
-                RegisterArgs = RegisterArgs.Remove(0, SeparatorIndex + 1);
-                SeparatorIndex = RegisterArgs.IndexOf("|");
+                Targets.Add(TargetArg.Substring(0, SeparatorIndex));
+                TargetArg = TargetArg.Remove(0, SeparatorIndex + 1);
+                SeparatorIndex = TargetArg.IndexOf("|");
             }
 
-            AL.Add(RegisterArgs);
+            Targets.Add(TargetArg);
 
             string CollPath = AppPath + "\\" + ProjectName + "_COL.HxT";
-            string CollPathAtle = AppPath + "\\" + ProjectName + "_COL.HxA";
+            string CollPathAttr = AppPath + "\\" + ProjectName + "_COL.HxA";
 
             FileInfo fSys = new FileInfo(CollPath);
-            FileInfo fSysAtle = new FileInfo(CollPathAtle);
+            FileInfo fSysAttr = new FileInfo(CollPathAttr);
 
             if (fSys.Exists)
             {
@@ -421,18 +421,18 @@ namespace PelvoRia
                 {
                     IHxPlugIn HxReg = (IHxPlugIn)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxPlugIn);
 
-                    foreach (string RegisterArg in AL)
+                    foreach (string Target in Targets)
                     {
-                        if (RegNam.IsRegistered(RegisterArg))
+                        if (RegNam.IsRegistered(Target))
                         {
-                            if (fSysAtle.Exists)
+                            if (fSysAttr.Exists)
                             {
-                                HxReg.RemoveHelpPlugIn(RegisterArg, "_DEFAULT", ProjectName, CollPath,
-                                    CollPathAtle);
+                                HxReg.RemoveHelpPlugIn(Target, "_DEFAULT", ProjectName, CollPath,
+                                    CollPathAttr);
                             }
                             else
                             {
-                                HxReg.RemoveHelpPlugIn(RegisterArg, "_DEFAULT", ProjectName, CollPath,
+                                HxReg.RemoveHelpPlugIn(Target, "_DEFAULT", ProjectName, CollPath,
                                     null);
                             }
                         }
