@@ -451,27 +451,25 @@ namespace PelvoRia
         }
 
         /// <summary>
-        /// Each '|'-separated item becomes a filter with the same name as its query, registered
-        /// under the project namespace. The filter text has the form "X"="Show", built with
-        /// (char)34 double quotes.
+        /// Each '|'-separated item becomes a filter of that name, registered under the project
+        /// namespace. Its query has the form "X"="Show", where X is the name.
         /// </summary>
-        static private void RegisterFilter(string RegisterArgs, string ProjectName)
+        static private void RegisterFilter(string FilterArg, string ProjectName)
         {
-            ArrayList AL = new ArrayList();
-            int SeparatorIndex = RegisterArgs.IndexOf("|");
+            ArrayList FilterNames = new ArrayList();
+            int SeparatorIndex = FilterArg.IndexOf("|");
             while (SeparatorIndex != -1)
             {
-                AL.Add(RegisterArgs.Substring(0, SeparatorIndex));
-                RegisterArgs = RegisterArgs.Remove(0, SeparatorIndex + 1);
-                SeparatorIndex = RegisterArgs.IndexOf("|");
+                FilterNames.Add(FilterArg.Substring(0, SeparatorIndex));
+                FilterArg = FilterArg.Remove(0, SeparatorIndex + 1);
+                SeparatorIndex = FilterArg.IndexOf("|");
             }
 
-            AL.Add(RegisterArgs);
+            FilterNames.Add(FilterArg);
 
-            string Query = "";
             string Attribute = "";
             string Value = "";
-            string Out = "";
+            string FilterQuery = "";
 
             //Create Registry object and register files
             HxRegisterSession HxRRegS = new HxRegisterSessionClass();
@@ -481,19 +479,18 @@ namespace PelvoRia
 
             try
             {
-                foreach (string tmplist in AL)
+                foreach (string FilterName in FilterNames)
                 {
-                    Query = tmplist;
-                    Attribute = tmplist;
+                    Attribute = FilterName;
                     Value = "Show";
-                    Out = (char)34 + Attribute + (char)34 + "=" + (char)34 + Value + (char)34;
+                    FilterQuery = '"' + Attribute + '"' + "=" + '"' + Value + '"';
 
                     // The filter object is fetched again on every iteration and bound to the
                     // namespace each time before use.
-                    IHxFilters HxREg = (IHxFilters)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxFilters);
-                    HxREg.SetNamespace(ProjectName);
+                    IHxFilters HxReg = (IHxFilters)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxFilters);
+                    HxReg.SetNamespace(ProjectName);
 
-                    HxREg.RegisterFilter(Query, Out);
+                    HxReg.RegisterFilter(FilterName, FilterQuery);
                 }
             }
             catch (Exception Ex)
@@ -508,23 +505,21 @@ namespace PelvoRia
         }
 
         /// <summary>
-        /// Removes filters by query name; the names must match those given when the filters were
+        /// Removes filters by name; the names must match those given when the filters were
         /// registered.
         /// </summary>
-        static private void RemoveFilter(string RegisterArgs, string ProjectName)
+        static private void RemoveFilter(string FilterArg, string ProjectName)
         {
-            ArrayList AL = new ArrayList();
-            int SeparatorIndex = RegisterArgs.IndexOf("|");
+            ArrayList FilterNames = new ArrayList();
+            int SeparatorIndex = FilterArg.IndexOf("|");
             while (SeparatorIndex != -1)
             {
-                AL.Add(RegisterArgs.Substring(0, SeparatorIndex));
-                RegisterArgs = RegisterArgs.Remove(0, SeparatorIndex + 1);
-                SeparatorIndex = RegisterArgs.IndexOf("|");
+                FilterNames.Add(FilterArg.Substring(0, SeparatorIndex));
+                FilterArg = FilterArg.Remove(0, SeparatorIndex + 1);
+                SeparatorIndex = FilterArg.IndexOf("|");
             }
 
-            AL.Add(RegisterArgs);
-
-            string Query = "";
+            FilterNames.Add(FilterArg);
 
             //Create Registry object and unregister files
             HxRegisterSession HxRRegS = new HxRegisterSessionClass();
@@ -532,12 +527,11 @@ namespace PelvoRia
 
             try
             {
-                foreach (string tmplist in AL)
+                foreach (string FilterName in FilterNames)
                 {
-                    Query = tmplist;
-                    IHxFilters HxREg = (IHxFilters)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxFilters);
-                    HxREg.SetNamespace(ProjectName);
-                    HxREg.RemoveFilter(Query);
+                    IHxFilters HxReg = (IHxFilters)HxRRegS.GetRegistrationObject(HxRegisterSession_InterfaceType.HxRegisterSession_IHxFilters);
+                    HxReg.SetNamespace(ProjectName);
+                    HxReg.RemoveFilter(FilterName);
                 }
             }
             catch (Exception Ex)
