@@ -562,11 +562,7 @@ namespace PelvoRia
         /// </summary>
         public bool IsRegistered(string NameSpace)
         {
-            if (HxRegNameSpaceName.Contains(NameSpace))
-            {
-                return true;
-            }
-            else return false;
+            return HxRegNameSpaceName.Contains(NameSpace);
         }
 
         public void GoThroughNameSpace()
